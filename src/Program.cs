@@ -248,12 +248,15 @@ namespace DeltaUpdate
                 {
                     num = Program.FileData.Length - Program.WindowSize;
                 }
-                var num2 = _start + 1;
-                var num3 = 0;
+                var num2 = _start;
+                var num3 = -1;
                 for (; num2 < num; num2++)
                 {
-                    _weakHash -= Program.FileData[num2 - 1] * Program.FileData[num2 - 1];
-                    _weakHash += Program.FileData[num2 + Program.WindowSize] * Program.FileData[num2 + Program.WindowSize];
+                    if (num2 > _start)
+                    {
+                        _weakHash -= Program.FileData[num2 - 1] * Program.FileData[num2 - 1];
+                        _weakHash += Program.FileData[num2 + Program.WindowSize] * Program.FileData[num2 + Program.WindowSize];
+                    }
                     if (num2 > num3)
                     {
                         if (Program.WeakHashes.Contains(_weakHash % Program.HashModulus))
@@ -616,10 +619,10 @@ namespace DeltaUpdate
             httpWebRequest.Proxy = null;
             httpWebRequest.Accept = "*/*";
             var response = httpWebRequest.GetResponse();
-
+            var TempRangesSupported = response.Headers.ToString().Contains("Accept-Ranges: bytes") || response.ContentLength == ChunkSize;
             response.Close();
 
-            if (response.Headers.ToString().Contains("Accept-Ranges: bytes") || response.ContentLength == ChunkSize)
+            if (TempRangesSupported)
             {
                 var TempResult = FindMatchingChunks();
 

@@ -1,0 +1,10 @@
+namespace DeltaUpdate
+{
+    internal sealed partial class Options
+    {
+        public Options(int modus)
+        {
+            Modus = modus;
+        }
+    }
+}

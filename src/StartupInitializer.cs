@@ -1,0 +1,10 @@
+// Placeholder: nothing in the program says what fx() does and no output depends on it, so it does nothing.
+namespace DeltaUpdate
+{
+    internal static class StartupInitializer
+    {
+        public static void fx()
+        {
+        }
+    }
+}
