@@ -24,7 +24,7 @@ public class ProgramTests : IDisposable
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        return (process.ExitCode, output);
+        return (process.ExitCode, output.Trim());
     }
 
     private string Write(string name, byte[] data)
@@ -48,7 +48,7 @@ public class ProgramTests : IDisposable
         var old = data.Take(30000).Concat(RandomBytes(800, 2)).Concat(data.Skip(30000)).ToArray();
         RandomBytes(5000, 3).CopyTo(old, 60000);
         var newFile = Write("new.bin", data);
-        Assert.Equal("No Errors", Run("-createsignature", "-pathtooriginalfile=" + newFile).Output.Trim());
+        Assert.Equal("No Errors", Run("-createsignature", "-pathtooriginalfile=" + newFile).Output);
         return (newFile, Write("old.bin", old), newFile + ".dus");
     }
 
@@ -70,13 +70,13 @@ public class ProgramTests : IDisposable
     public void CheckSignatureAcceptsSignedFileAndRefusesChangedOnes()
     {
         var (newFile, oldFile, signature) = NewAndOld();
-        Assert.Equal((0, "No Errors"), Trim(Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + newFile)));
-        Assert.Equal((13, "Error: invalid Signature"), Trim(Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + oldFile)));
+        Assert.Equal((0, "No Errors"), Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + newFile));
+        Assert.Equal((13, "Error: invalid Signature"), Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + oldFile));
 
         var sameLength = File.ReadAllBytes(newFile);
         sameLength[50000] ^= 1;
         var changed = Write("changed.bin", sameLength);
-        Assert.Equal((13, "Error: invalid Signature"), Trim(Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + changed)));
+        Assert.Equal((13, "Error: invalid Signature"), Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + changed));
     }
 
     [Fact]
@@ -85,24 +85,24 @@ public class ProgramTests : IDisposable
         var (newFile, oldFile, signature) = NewAndOld();
         var spaced = Write("with space.bin", File.ReadAllBytes(newFile));
 
-        Assert.Equal("Error: Wrong Parameters", Run("-createsignature").Output.Trim());
-        Assert.Equal("Error: Wrong Parameters", Run("-createsignature", "-pathtooriginalfile=" + spaced).Output.Trim());
-        Assert.Equal("Error: Wrong Parameters", Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + Path.Combine(_dir, "missing.bin")).Output.Trim());
-        Assert.Equal("Error: Wrong Parameters", Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + signature).Output.Trim());
-        Assert.Equal("Error: Wrong Parameters", Run("-downloadfile", "-pathtooldfile=" + oldFile, "-pathtosignature=" + signature, "-urltonewfile=ftp://127.0.0.1/new.bin").Output.Trim());
+        Assert.Equal("Error: Wrong Parameters", Run("-createsignature").Output);
+        Assert.Equal("Error: Wrong Parameters", Run("-createsignature", "-pathtooriginalfile=" + spaced).Output);
+        Assert.Equal("Error: Wrong Parameters", Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + Path.Combine(_dir, "missing.bin")).Output);
+        Assert.Equal("Error: Wrong Parameters", Run("-checksignature", "-pathtosignature=" + signature, "-pathtooriginalfile=" + signature).Output);
+        Assert.Equal("Error: Wrong Parameters", Run("-downloadfile", "-pathtooldfile=" + oldFile, "-pathtosignature=" + signature, "-urltonewfile=ftp://127.0.0.1/new.bin").Output);
     }
 
     [Fact]
     public void GetDownloadSizeCountsOnlyChangedChunks()
     {
         var (_, oldFile, signature) = NewAndOld();
-        Assert.Equal("Updatesize: 24576 Bytes", Run("-getdownloadsize", "-pathtooldfile=" + oldFile, "-pathtosignature=" + signature).Output.Trim());
+        Assert.Equal("Updatesize: 24576 Bytes", Run("-getdownloadsize", "-pathtooldfile=" + oldFile, "-pathtosignature=" + signature).Output);
 
         var big = Write("big.bin", RandomBytes(1048576, 4));
         var bigOld = Write("bigold.bin", File.ReadAllBytes(big));
         Run("-createsignature", "-pathtooriginalfile=" + big);
-        Assert.Equal("Updatesize: 0 Bytes", Run("-getdownloadsize", "-pathtooldfile=" + bigOld, "-pathtosignature=" + big + ".dus").Output.Trim());
-        Assert.Equal("No Update Needed", Run("-getdownloadsize", "-pathtooldfile=" + bigOld, "-pathtosignature=" + big + ".dus", "-withfullmd5confirmation").Output.Trim());
+        Assert.Equal("Updatesize: 0 Bytes", Run("-getdownloadsize", "-pathtooldfile=" + bigOld, "-pathtosignature=" + big + ".dus").Output);
+        Assert.Equal("No Update Needed", Run("-getdownloadsize", "-pathtooldfile=" + bigOld, "-pathtosignature=" + big + ".dus", "-withfullmd5confirmation").Output);
     }
 
     [Fact]
@@ -122,18 +122,16 @@ public class ProgramTests : IDisposable
             var url = "-urltonewfile=http://127.0.0.1:" + port + "/new.bin";
 
             var result = Run("-downloadfile", "-pathtooldfile=" + oldFile, "-pathtosignature=" + signature, url, "-withfullmd5confirmation");
-            Assert.Equal((0, "Downloaded: 0 of 24576 Bytes"), Trim(result));
+            Assert.Equal((0, "Downloaded: 0 of 24576 Bytes"), result);
             Assert.Equal(File.ReadAllBytes(newFile), File.ReadAllBytes(oldFile));
 
-            Assert.Equal((13, "No Update Needed"), Trim(Run("-downloadfile", "-pathtooldfile=" + oldFile, "-pathtosignature=" + signature, url, "-withfullmd5confirmation")));
+            Assert.Equal((13, "No Update Needed"), Run("-downloadfile", "-pathtooldfile=" + oldFile, "-pathtosignature=" + signature, url, "-withfullmd5confirmation"));
         }
         finally
         {
             server.Kill();
         }
     }
-
-    private static (int, string) Trim((int ExitCode, string Output) result) => (result.ExitCode, result.Output.Trim());
 
     private static void WaitForPort(int port)
     {
