@@ -264,10 +264,8 @@ namespace DeltaUpdate
                             Array.Copy(Program.FileData, num2, array2, 0, Program.ChunkSize);
                             array[0] = new Murmur3Hasher().ComputeHash(array2);
                             array[1] = 0;
-                            if (Program.StrongHashes.Contains(array))
+                            if (Program.StrongHashes.Contains(array) && Interlocked.CompareExchange(ref Program.MatchedOffsets[(int)array[1]], Program.SegmentOffset + num2, -1) == -1)
                             {
-                                Program.MatchedOffsets[(int)array[1]] = Program.SegmentOffset + num2;
-
                                 var num4 = Interlocked.Increment(ref Program.MatchedBlockCount);
                                 num3 = num2 + Program.WindowSize;
                             }
@@ -342,19 +340,19 @@ namespace DeltaUpdate
                 {
                     if (args[i].ToLower(CultureInfo.InvariantCulture).StartsWith("-pathtosignature="))
                     {
-                        CurrentOptions.SignaturePath = args[i].Split('=')[1];
+                        CurrentOptions.SignaturePath = args[i].Split('=', 2)[1];
                     }
                     if (args[i].ToLower(CultureInfo.InvariantCulture).StartsWith("-pathtooriginalfile="))
                     {
-                        CurrentOptions.OriginalFilePath = args[i].Split('=')[1];
+                        CurrentOptions.OriginalFilePath = args[i].Split('=', 2)[1];
                     }
                     if (args[i].ToLower(CultureInfo.InvariantCulture).StartsWith("-pathtooldfile="))
                     {
-                        CurrentOptions.OldFilePath = args[i].Split('=')[1];
+                        CurrentOptions.OldFilePath = args[i].Split('=', 2)[1];
                     }
                     if (args[i].ToLower(CultureInfo.InvariantCulture).StartsWith("-urltonewfile="))
                     {
-                        CurrentOptions.URLToNewFile = args[i].Split('=')[1];
+                        CurrentOptions.URLToNewFile = args[i].Split('=', 2)[1];
                     }
 
                     if (args[i].ToLower(CultureInfo.InvariantCulture).StartsWith("-withfullmd5confirmation"))
@@ -403,6 +401,7 @@ namespace DeltaUpdate
             {
                 Console.WriteLine("Error: " + ex.Message);
                 Console.WriteLine(ex.StackTrace);
+                Environment.Exit(13);
             }
         }
 
@@ -706,6 +705,10 @@ namespace DeltaUpdate
                             {
                                 binaryWriter.BaseStream.Seek((chunk + part) * ChunkSize, SeekOrigin.Begin);
                                 binaryWriter.Write(buffer);
+                                if (part == NumOfChunksToRead - 1)
+                                {
+                                    failcounter = 0;
+                                }
                             }
                             else
                             {

@@ -9,7 +9,8 @@ namespace DeltaUpdate.Tests;
 // Runs the built program as a child process, the way a user runs it.
 public class ProgramTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("deltaupdate").FullName;
+    // The '=' in every path checks that a parameter's value is only split off at its first '='.
+    private readonly string _dir = Directory.CreateTempSubdirectory("deltaupdate=").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -111,10 +112,7 @@ public class ProgramTests : IDisposable
         var (newFile, oldFile, signature) = NewAndOld();
         var www = Directory.CreateDirectory(Path.Combine(_dir, "www")).FullName;
         File.Copy(newFile, Path.Combine(www, "new.bin"));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         using var server = Process.Start("busybox", ["httpd", "-f", "-p", "127.0.0.1:" + port, "-h", www]);
         try
         {
@@ -131,6 +129,58 @@ public class ProgramTests : IDisposable
         {
             server.Kill();
         }
+    }
+
+    [Fact]
+    public void DownloadFileRetriesABadRangeAndKeepsTheUrlQuery()
+    {
+        var data = RandomBytes(6 * 8192, 5);
+        var old = (byte[])data.Clone();
+        RandomBytes(8192, 6).CopyTo(old, 8192);
+        RandomBytes(16384, 7).CopyTo(old, 24576);
+        var newFile = Write("new.bin", data);
+        var oldFile = Write("old.bin", old);
+        Run("-createsignature", "-pathtooriginalfile=" + newFile);
+
+        // Answers Range requests for new.bin; the first answer for chunk 1 comes back with one byte flipped.
+        var port = FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        listener.Start();
+        var requests = new List<string>();
+        _ = Task.Run(() =>
+        {
+            while (listener.IsListening)
+            {
+                var context = listener.GetContext();
+                var range = context.Request.Headers["Range"]!;
+                requests.Add(context.Request.RawUrl + " " + range);
+                var bounds = range["bytes=".Length..].Split('-').Select(int.Parse).ToArray();
+                var body = data[bounds[0]..(bounds[1] + 1)];
+                if (bounds[0] == 8192 && requests.Count(r => r.EndsWith(range)) == 1)
+                {
+                    body[0] ^= 1;
+                }
+                context.Response.StatusCode = 206;
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body);
+                context.Response.Close();
+            }
+        });
+
+        var result = Run("-downloadfile", "-pathtooldfile=" + oldFile, "-pathtosignature=" + newFile + ".dus", "-urltonewfile=http://127.0.0.1:" + port + "/new.bin?v=2");
+        Assert.Equal((0, "Downloaded: 0 of 24576 Bytes"), result);
+        Assert.Equal(data, File.ReadAllBytes(oldFile));
+        Assert.Equal(["/new.bin?v=2 bytes=0-8191", "/new.bin?v=2 bytes=8192-16383", "/new.bin?v=2 bytes=8192-16383", "/new.bin?v=2 bytes=24576-40959"], requests);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     private static void WaitForPort(int port)
