@@ -45,18 +45,18 @@ namespace DeltaUpdate
 
         private void BlockMix(ulong k1, ulong k2)
         {
-            _h1 ^= ROTL64(k1);
+            _h1 ^= MixKey1(k1);
             _h1 = _h1.RotateLeft(27);
             _h1 += _h2;
             _h1 = _h1 * 5 + 0x52dce729;
 
-            _h2 ^= ROTL64R(k2);
+            _h2 ^= MixKey2(k2);
             _h2 = _h2.RotateLeft(31);
             _h2 += _h1;
             _h2 = _h2 * 5 + 0x38495ab5;
         }
 
-        private static ulong ROTL64(ulong x)
+        private static ulong MixKey1(ulong x)
         {
             x *= c1;
             x = x.RotateLeft(31);
@@ -64,7 +64,7 @@ namespace DeltaUpdate
             return x;
         }
 
-        private static ulong ROTL64R(ulong x)
+        private static ulong MixKey2(ulong x)
         {
             x *= c2;
             x = x.RotateLeft(33);
@@ -94,31 +94,31 @@ namespace DeltaUpdate
             _h1 = _seed;
             _length = 0;
 
-            var num = 0;
-            var num2 = (ulong)data.Length;
+            var offset = 0;
+            var remaining = (ulong)data.Length;
 
-            while (num2 >= BlockSize)
+            while (remaining >= BlockSize)
             {
-                var TempA = data.ReadUInt64(num);
-                num += 8;
-                var TempB = data.ReadUInt64(num);
-                num += 8;
+                var k1 = data.ReadUInt64(offset);
+                offset += 8;
+                var k2 = data.ReadUInt64(offset);
+                offset += 8;
 
                 _length += BlockSize;
-                num2 -= BlockSize;
-                BlockMix(TempA, TempB);
+                remaining -= BlockSize;
+                BlockMix(k1, k2);
             }
 
-            if (num2 > 0)
+            if (remaining > 0)
             {
-                Calc(data, num2, num);
+                ProcessTail(data, remaining, offset);
             }
         }
 
-        private void Calc(byte[] data, ulong remaining, int offset)
+        private void ProcessTail(byte[] data, ulong remaining, int offset)
         {
-            ulong num = 0;
-            ulong num2 = 0;
+            ulong k1 = 0;
+            ulong k2 = 0;
             _length += remaining;
             if (remaining - 1 > 14)
             {
@@ -128,64 +128,64 @@ namespace DeltaUpdate
             {
                 if (remaining >= 15)
                 {
-                    num2 ^= (ulong)data[offset + 14] << 48;
+                    k2 ^= (ulong)data[offset + 14] << 48;
                 }
                 if (remaining >= 14)
                 {
-                    num2 ^= (ulong)data[offset + 13] << 40;
+                    k2 ^= (ulong)data[offset + 13] << 40;
                 }
                 if (remaining >= 13)
                 {
-                    num2 ^= (ulong)data[offset + 12] << 32;
+                    k2 ^= (ulong)data[offset + 12] << 32;
                 }
                 if (remaining >= 12)
                 {
-                    num2 ^= (ulong)data[offset + 11] << 24;
+                    k2 ^= (ulong)data[offset + 11] << 24;
                 }
                 if (remaining >= 11)
                 {
-                    num2 ^= (ulong)data[offset + 10] << 16;
+                    k2 ^= (ulong)data[offset + 10] << 16;
                 }
                 if (remaining >= 10)
                 {
-                    num2 ^= (ulong)data[offset + 9] << 8;
+                    k2 ^= (ulong)data[offset + 9] << 8;
                 }
                 if (remaining >= 9)
                 {
-                    num2 ^= data[offset + 8];
+                    k2 ^= data[offset + 8];
                 }
-                num ^= data.ReadUInt64(offset);
+                k1 ^= data.ReadUInt64(offset);
             }
             else
             {
                 if (remaining >= 7)
                 {
-                    num ^= (ulong)data[offset + 6] << 48;
+                    k1 ^= (ulong)data[offset + 6] << 48;
                 }
                 if (remaining >= 6)
                 {
-                    num ^= (ulong)data[offset + 5] << 40;
+                    k1 ^= (ulong)data[offset + 5] << 40;
                 }
                 if (remaining >= 5)
                 {
-                    num ^= (ulong)data[offset + 4] << 32;
+                    k1 ^= (ulong)data[offset + 4] << 32;
                 }
                 if (remaining >= 4)
                 {
-                    num ^= (ulong)data[offset + 3] << 24;
+                    k1 ^= (ulong)data[offset + 3] << 24;
                 }
                 if (remaining >= 3)
                 {
-                    num ^= (ulong)data[offset + 2] << 16;
+                    k1 ^= (ulong)data[offset + 2] << 16;
                 }
                 if (remaining >= 2)
                 {
-                    num ^= (ulong)data[offset + 1] << 8;
+                    k1 ^= (ulong)data[offset + 1] << 8;
                 }
-                num ^= data[offset];
+                k1 ^= data[offset];
             }
-            _h1 ^= ROTL64(num);
-            _h2 ^= ROTL64R(num2);
+            _h1 ^= MixKey1(k1);
+            _h2 ^= MixKey2(k2);
         }
 
         public byte[] Hash
