@@ -3,7 +3,7 @@ namespace DeltaUpdate
     internal static class ByteArrayHasher
     {
         //64-bit FNV-1a over the array's content
-        public static ulong A(byte[] data)
+        public static ulong ComputeHash(byte[] data)
         {
             var hash = 14695981039346656037ul;
             for (var i = 0; i < data.Length; i++)

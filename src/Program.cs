@@ -225,7 +225,7 @@ namespace DeltaUpdate
 
         public int GetHashCode(object[] obj)
         {
-            return HashCodeFinalizer.A(ByteArrayHasher.A((byte[])obj[0]));
+            return HashCodeFinalizer.ToHashCode(ByteArrayHasher.ComputeHash((byte[])obj[0]));
         }
     }
     internal sealed class ChunkScanner
@@ -300,7 +300,7 @@ namespace DeltaUpdate
         {
             try
             {
-                StartupInitializer.fx();
+                StartupInitializer.Initialize();
                 var num = 0;
                 while (num < args.Length)
                 {
