@@ -243,7 +243,7 @@ namespace DeltaUpdate
             var array = new object[2];
             {
                 var array2 = new byte[Program.ChunkSize];
-                var num = _start + Program.SegmentSize;
+                var num = _start + Program.PartitionSize;
                 if (num > Program.FileData.Length - Program.WindowSize)
                 {
                     num = Program.FileData.Length - Program.WindowSize;
@@ -279,8 +279,8 @@ namespace DeltaUpdate
     internal sealed class Program
     {
         //public variables
-        public static int SegmentSize;
-        public static int RemoteFileLength;
+        public static int PartitionSize;
+        public static int OldFileLength;
         public static int FileLength;
         public static byte[] FileData;
         public static int[] MatchedOffsets;
@@ -546,7 +546,7 @@ namespace DeltaUpdate
             CurrentSignature.RKs = null;
 
             var binaryReader = new BinaryReader(new FileStream(CurrentOptions.OldFilePath, FileMode.Open));
-            RemoteFileLength = (int)binaryReader.BaseStream.Length;
+            OldFileLength = (int)binaryReader.BaseStream.Length;
             var num2 = (int)(binaryReader.BaseStream.Length / 104857600L + 1L);
             var list = new List<ChunkScanner>();
             for (var j = 0; j < MatchedOffsets.Count(); j++)
@@ -557,11 +557,11 @@ namespace DeltaUpdate
             {
                 if (num2 == 1)
                 {
-                    FileData = binaryReader.ReadBytes(RemoteFileLength);
+                    FileData = binaryReader.ReadBytes(OldFileLength);
                 }
                 else if (segment == num2)
                 {
-                    FileData = binaryReader.ReadBytes(RemoteFileLength % 104857600);
+                    FileData = binaryReader.ReadBytes(OldFileLength % 104857600);
                 }
                 else
                 {
@@ -575,10 +575,10 @@ namespace DeltaUpdate
                 {
                     PartitionCount = 1;
                 }
-                SegmentSize = FileData.Length / PartitionCount;
+                PartitionSize = FileData.Length / PartitionCount;
                 for (var partition = 0; partition < PartitionCount; partition++)
                 {
-                    var item = new ChunkScanner(partition * SegmentSize, ComputeWeakHash(FileData, partition * SegmentSize));
+                    var item = new ChunkScanner(partition * PartitionSize, ComputeWeakHash(FileData, partition * PartitionSize));
                     list.Add(item);
                 }
                 SegmentOffset = segment * 104857600;
