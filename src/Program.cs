@@ -266,7 +266,7 @@ namespace DeltaUpdate
                             array[1] = 0;
                             if (Program.StrongHashes.Contains(array) && Interlocked.CompareExchange(ref Program.MatchedOffsets[(int)array[1]], Program.SegmentOffset + num2, -1) == -1)
                             {
-                                var num4 = Interlocked.Increment(ref Program.MatchedBlockCount);
+                                Interlocked.Increment(ref Program.MatchedBlockCount);
                                 num3 = num2 + Program.WindowSize;
                             }
                         }
@@ -373,26 +373,26 @@ namespace DeltaUpdate
                     case 0:
                     {
 
-                        var TempResult = CheckSignature();
+                        CheckSignature();
                         break;
                     }
                     case 1:
                     {
 
-                        var TempResult = CreateSignature();
+                        CreateSignature();
                         break;
                     }
 
                     case 2:
                     {
 
-                        var TempResult = GetDownloadSize();
+                        GetDownloadSize();
                         break;
                     }
                     case 3:
                     {
 
-                        var TempResult = DownloadFile();
+                        DownloadFile();
                         break;
                     }
                 }
@@ -407,18 +407,17 @@ namespace DeltaUpdate
 
         private static bool CheckSignature()
         {
-            var TempResult = CurrentSignature.ReadHeader();
+            CurrentSignature.ReadHeader();
 
             var fileInfo = new FileInfo(CurrentOptions.OriginalFilePath);
-            if (fileInfo.Length > 2147483647L || fileInfo.Length != CurrentSignature.FileLength)
+            if (fileInfo.Length > int.MaxValue || fileInfo.Length != CurrentSignature.FileLength)
             {
                 Console.WriteLine("Error: invalid Signature");
                 Environment.Exit(13);
             }
             else
             {
-                var TempMD5 = ComputeFileMd5(CurrentOptions.OriginalFilePath);
-                if (TempMD5.SequenceEqual(CurrentSignature.MD5Hash) == false)
+                if (ComputeFileMd5(CurrentOptions.OriginalFilePath).SequenceEqual(CurrentSignature.MD5Hash) == false)
                 {
                     Console.WriteLine("Error: invalid Signature");
                     Environment.Exit(13);
@@ -431,7 +430,7 @@ namespace DeltaUpdate
         private static bool CreateSignature()
         {
             var fileInfo = new FileInfo(CurrentOptions.OriginalFilePath);
-            if (fileInfo.Length <= 2147483647L)
+            if (fileInfo.Length <= int.MaxValue)
             {
                 CurrentSignature.FileLength = (int)fileInfo.Length;
                 FileLength = CurrentSignature.FileLength;
@@ -485,10 +484,9 @@ namespace DeltaUpdate
                 CurrentSignature.RKs = TempRKs;
                 CurrentSignature.MurMur3s = TempMurMur3s;
 
-                var TempMD5 = ComputeFileMd5(CurrentOptions.OriginalFilePath);
-                CurrentSignature.MD5Hash = TempMD5;
+                CurrentSignature.MD5Hash = ComputeFileMd5(CurrentOptions.OriginalFilePath);
 
-                var TempResult = CurrentSignature.WriteSignature();
+                CurrentSignature.WriteSignature();
 
                 Console.WriteLine("No Errors");
             }
@@ -502,13 +500,13 @@ namespace DeltaUpdate
         private static bool GetDownloadSize()
         {
             var fileInfo = new FileInfo(CurrentOptions.OldFilePath);
-            if (fileInfo.Length <= 2147483647L)
+            if (fileInfo.Length <= int.MaxValue)
             {
-                var TempHeaderResult = CurrentSignature.ReadHeader();
+                CurrentSignature.ReadHeader();
                 if (CurrentOptions.WithFullMD5Confirmation == false || (fileInfo.Length != CurrentSignature.FileLength || !ComputeFileMd5(CurrentOptions.OldFilePath).SequenceEqual(CurrentSignature.MD5Hash)))
                 {
-                    var TempResult = CurrentSignature.ReadSignature();
-                    var TempResult2 = FindMatchingChunks();
+                    CurrentSignature.ReadSignature();
+                    FindMatchingChunks();
                     Console.WriteLine("Updatesize: " + ((MatchedOffsets.Length - MatchedBlockCount) * ChunkSize) + " Bytes");
                 }
                 else
@@ -588,7 +586,7 @@ namespace DeltaUpdate
                 },
                 delegate (int index)
                 {
-                    var tempResult = list[index].ScanChunks();
+                    list[index].ScanChunks();
                 });
                 FileData = null;
                 list.Clear();
@@ -604,7 +602,7 @@ namespace DeltaUpdate
         }
         private static bool DownloadFile()
         {
-            var TempMD5Result = CurrentSignature.ReadSignature();
+            CurrentSignature.ReadSignature();
             if (CurrentOptions.WithFullMD5Confirmation && new FileInfo(CurrentOptions.OldFilePath).Length == CurrentSignature.FileLength && ComputeFileMd5(CurrentOptions.OldFilePath).SequenceEqual(CurrentSignature.MD5Hash))
             {
                     Console.WriteLine("No Update Needed");
@@ -623,7 +621,7 @@ namespace DeltaUpdate
 
             if (TempRangesSupported)
             {
-                var TempResult = FindMatchingChunks();
+                FindMatchingChunks();
 
                 ZD.A(1);
 
@@ -798,21 +796,20 @@ namespace DeltaUpdate
             unchecked
             {
                 int num = offset + ChunkSize;
-                if (num > (int)data.Length)
+                if (num > data.Length)
                 {
-                    num = (int)data.Length;
+                    num = data.Length;
                 }
                 int i = offset;
                 while (i < num)
                 {
                     if (data[i] != 0)
                     {
-                        WeakHashSum += (int)data[i] * (int)data[i];
+                        WeakHashSum += data[i] * data[i];
                     }
                     i++;
                 }
-                var resultAsInt = (WeakHashSum % HashModulus);
-                return resultAsInt;
+                return WeakHashSum % HashModulus;
             }
         }
     }
@@ -1174,13 +1171,11 @@ namespace DeltaUpdate
             ChunkCount = BitConverter.ToInt32(RawData, 24);
             RKs = new byte[ChunkCount][];
             MurMur3s = new byte[ChunkCount][];
-            var idx = 0;
-            var idx2 = 2;
             var options = new ParallelOptions
             {
                 MaxDegreeOfParallelism = 2
             };
-            var result = Parallel.For(idx, idx2, options, delegate (int part)
+            Parallel.For(0, 2, options, delegate (int part)
             {
                     if (part == 0)
                     {
@@ -1232,13 +1227,11 @@ namespace DeltaUpdate
             Array.Copy(MD5Hash, 0, RawData, 4, 16);
             Array.Copy(BitConverter.GetBytes(RKMod), 0, RawData, 20, 4);
             Array.Copy(BitConverter.GetBytes(ChunkCount), 0, RawData, 24, 4);
-            var idx = 0;
-            var idx2 = 2;
             var options = new ParallelOptions
             {
                 MaxDegreeOfParallelism = 2
             };
-            var result = Parallel.For(idx, idx2, options, delegate (int part)
+            Parallel.For(0, 2, options, delegate (int part)
             {
                 if (part == 0)
                 {
