@@ -240,34 +240,34 @@ namespace DeltaUpdate
         }
         public bool ScanChunks()
         {
-            var array = new object[2];
+            var chunkKey = new object[2];
             {
-                var array2 = new byte[Program.ChunkSize];
-                var num = _start + Program.PartitionSize;
-                if (num > Program.FileData.Length - Program.WindowSize)
+                var window = new byte[Program.ChunkSize];
+                var end = _start + Program.PartitionSize;
+                if (end > Program.FileData.Length - Program.WindowSize)
                 {
-                    num = Program.FileData.Length - Program.WindowSize;
+                    end = Program.FileData.Length - Program.WindowSize;
                 }
-                var num2 = _start;
-                var num3 = -1;
-                for (; num2 < num; num2++)
+                var position = _start;
+                var matchEnd = -1;
+                for (; position < end; position++)
                 {
-                    if (num2 > _start)
+                    if (position > _start)
                     {
-                        _weakHash -= Program.FileData[num2 - 1] * Program.FileData[num2 - 1];
-                        _weakHash += Program.FileData[num2 + Program.WindowSize] * Program.FileData[num2 + Program.WindowSize];
+                        _weakHash -= Program.FileData[position - 1] * Program.FileData[position - 1];
+                        _weakHash += Program.FileData[position + Program.WindowSize] * Program.FileData[position + Program.WindowSize];
                     }
-                    if (num2 > num3)
+                    if (position > matchEnd)
                     {
                         if (Program.WeakHashes.Contains(_weakHash % Program.HashModulus))
                         {
-                            Array.Copy(Program.FileData, num2, array2, 0, Program.ChunkSize);
-                            array[0] = new Murmur3Hasher().ComputeHash(array2);
-                            array[1] = 0;
-                            if (Program.StrongHashes.Contains(array) && Interlocked.CompareExchange(ref Program.MatchedOffsets[(int)array[1]], Program.SegmentOffset + num2, -1) == -1)
+                            Array.Copy(Program.FileData, position, window, 0, Program.ChunkSize);
+                            chunkKey[0] = new Murmur3Hasher().ComputeHash(window);
+                            chunkKey[1] = 0;
+                            if (Program.StrongHashes.Contains(chunkKey) && Interlocked.CompareExchange(ref Program.MatchedOffsets[(int)chunkKey[1]], Program.SegmentOffset + position, -1) == -1)
                             {
                                 Interlocked.Increment(ref Program.MatchedBlockCount);
-                                num3 = num2 + Program.WindowSize;
+                                matchEnd = position + Program.WindowSize;
                             }
                         }
                     }
@@ -524,40 +524,40 @@ namespace DeltaUpdate
         private static bool FindMatchingChunks()
         {
             MatchedBlockCount = 0;
-            var array = new object[CurrentSignature.ChunkCount][];
-            var num = new int[CurrentSignature.RKs.Count()];
+            var strongHashEntries = new object[CurrentSignature.ChunkCount][];
+            var weakHashValues = new int[CurrentSignature.RKs.Count()];
             MatchedOffsets = new int[CurrentSignature.RKs.Count()];
             for (var i = 0; i < CurrentSignature.RKs.Count(); i++)
             {
-                array[i] = new object[]
+                strongHashEntries[i] = new object[]
                 {
                     CurrentSignature.MurMur3s[i],
                     i
                 };
-                num[i] = BitConverter.ToInt32(CurrentSignature.RKs[i], 0);
+                weakHashValues[i] = BitConverter.ToInt32(CurrentSignature.RKs[i], 0);
             }
-            StrongHashes = new HashSet<object[]>(array, new ChunkComparer());
+            StrongHashes = new HashSet<object[]>(strongHashEntries, new ChunkComparer());
 
-            WeakHashes = new HashSet<int>(num);
-            num = null;
-            array = null;
+            WeakHashes = new HashSet<int>(weakHashValues);
+            weakHashValues = null;
+            strongHashEntries = null;
             CurrentSignature.RKs = null;
 
             var binaryReader = new BinaryReader(new FileStream(CurrentOptions.OldFilePath, FileMode.Open));
             OldFileLength = (int)binaryReader.BaseStream.Length;
-            var num2 = (int)(binaryReader.BaseStream.Length / 104857600L + 1L);
+            var segmentCount = (int)(binaryReader.BaseStream.Length / 104857600L + 1L);
             var list = new List<ChunkScanner>();
             for (var j = 0; j < MatchedOffsets.Count(); j++)
             {
                 MatchedOffsets[j] = -1;
             }
-            for (var segment = 0; segment <= num2; segment++)
+            for (var segment = 0; segment <= segmentCount; segment++)
             {
-                if (num2 == 1)
+                if (segmentCount == 1)
                 {
                     FileData = binaryReader.ReadBytes(OldFileLength);
                 }
-                else if (segment == num2)
+                else if (segment == segmentCount)
                 {
                     FileData = binaryReader.ReadBytes(OldFileLength % 104857600);
                 }
@@ -616,10 +616,10 @@ namespace DeltaUpdate
             httpWebRequest.Proxy = null;
             httpWebRequest.Accept = "*/*";
             var response = httpWebRequest.GetResponse();
-            var TempRangesSupported = response.Headers.ToString().Contains("Accept-Ranges: bytes") || response.ContentLength == ChunkSize;
+            var rangesSupported = response.Headers.ToString().Contains("Accept-Ranges: bytes") || response.ContentLength == ChunkSize;
             response.Close();
 
-            if (TempRangesSupported)
+            if (rangesSupported)
             {
                 FindMatchingChunks();
 
@@ -795,13 +795,13 @@ namespace DeltaUpdate
             WeakHashSum = 0;
             unchecked
             {
-                int num = offset + ChunkSize;
-                if (num > data.Length)
+                int end = offset + ChunkSize;
+                if (end > data.Length)
                 {
-                    num = data.Length;
+                    end = data.Length;
                 }
                 int i = offset;
-                while (i < num)
+                while (i < end)
                 {
                     if (data[i] != 0)
                     {
